@@ -133,6 +133,13 @@ namespace SavingGrace.Tests
         public static void Receive(string name, ulong sender, params object[] values)
             => Assert.True(Network.CustomMessagingManager.Receive(name, sender, Bytes(values)), "no handler for " + name);
 
+        /// <summary>The message went to that machine (null: everyone) with these values.</summary>
+        public static void AssertMessage(SentMessage message, ulong? to, params object[] values)
+        {
+            Assert.Equal(to, message.To);
+            Assert.Equal(Bytes(values), message.Bytes);
+        }
+
         public static byte[] Bytes(params object[] values)
             => values.SelectMany(v => v switch
             {
