@@ -94,7 +94,7 @@ namespace SavingGrace
             // HideAndDontSave keeps the controller object out of the hierarchy and alive across
             // scene loads, so its Update keeps running between rounds.
             host.hideFlags = HideFlags.HideAndDontSave;
-            var controller = host.AddComponent<SavingGraceController>();
+            host.AddComponent<SavingGraceController>();
             // The audio source is attached to the same hidden object, so it shares that object's
             // lifetime.
             SavingGraceAudio.Initialize(host);

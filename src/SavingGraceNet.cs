@@ -62,7 +62,7 @@ namespace SavingGrace
                 return;
             }
             // Four bytes: one int player index.
-            using (var writer = new FastBufferWriter(4, Allocator.Temp, -1))
+            using (var writer = new FastBufferWriter(4, Allocator.Temp))
             {
                 writer.WriteValueSafe(playerId);
                 manager.CustomMessagingManager.SendNamedMessage(
@@ -110,11 +110,10 @@ namespace SavingGrace
             float stun = Plugin.StunSeconds.Value;
             // Payload: int player (4) + ulong giant (8) + float stun (4) = 16 bytes, read back in
             // the same order in OnReleaseMessage.
-            using (var writer = new FastBufferWriter(16, Allocator.Temp, -1))
+            using (var writer = new FastBufferWriter(16, Allocator.Temp))
             {
                 writer.WriteValueSafe(playerId);
-                ulong giantId = giant.NetworkObjectId;
-                writer.WriteValueSafe(giantId);
+                writer.WriteValueSafe(giant.NetworkObjectId);
                 writer.WriteValueSafe(stun);
                 manager.CustomMessagingManager.SendNamedMessageToAll(
                     ReleaseMsg, writer, NetworkDelivery.ReliableSequenced);

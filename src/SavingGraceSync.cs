@@ -105,10 +105,9 @@ namespace SavingGrace
             messages.RegisterNamedMessageHandler(WelcomeMsg, OnWelcome);
             // Deadline set before sending, so an unanswered Hello times out.
             helloDeadline = Time.time + ClientWaitsForWelcome;
-            using (var writer = new FastBufferWriter(4, Allocator.Temp, -1))
+            using (var writer = new FastBufferWriter(4, Allocator.Temp))
             {
-                int revision = ProtocolVersion;
-                writer.WriteValueSafe(revision);
+                writer.WriteValueSafe(ProtocolVersion);
                 messages.SendNamedMessage(
                     HelloMsg, NetworkManager.ServerClientId, writer,
                     NetworkDelivery.ReliableSequenced);
@@ -144,16 +143,12 @@ namespace SavingGrace
                 return;
             }
             // 4 + 4 + 4 + 4 = 16 bytes, read in the same order in OnWelcome.
-            using (var writer = new FastBufferWriter(16, Allocator.Temp, -1))
+            using (var writer = new FastBufferWriter(16, Allocator.Temp))
             {
-                int revisionNow = ProtocolVersion;
-                writer.WriteValueSafe(revisionNow);
-                int presses = Plugin.PressesRequired.Value;
-                writer.WriteValueSafe(presses);
-                int uses = Plugin.UsesPerRound.Value;
-                writer.WriteValueSafe(uses);
-                float decay = Plugin.DecayPerSecond.Value;
-                writer.WriteValueSafe(decay);
+                writer.WriteValueSafe(ProtocolVersion);
+                writer.WriteValueSafe(Plugin.PressesRequired.Value);
+                writer.WriteValueSafe(Plugin.UsesPerRound.Value);
+                writer.WriteValueSafe(Plugin.DecayPerSecond.Value);
                 manager.CustomMessagingManager.SendNamedMessage(
                     WelcomeMsg, senderId, writer, NetworkDelivery.ReliableSequenced);
             }
