@@ -70,10 +70,8 @@ namespace SavingGrace
             // Connecting more than once must not append a second marker.
             if (payload.Contains(MarkerPrefix))
                 return;
-            // The revision sent here is the literal 1 and has to be kept equal to
-            // SavingGraceSync.ProtocolVersion.
             manager.NetworkConfig.ConnectionData =
-                Encoding.ASCII.GetBytes(payload + MarkerPrefix + 1);
+                Encoding.ASCII.GetBytes(payload + MarkerPrefix + SavingGraceSync.ProtocolVersion);
         }
 
         // Runs before the game's approval: reads and strips the marker.
