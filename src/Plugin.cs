@@ -90,14 +90,14 @@ namespace SavingGrace
             SavingGraceJoinGate.Install(harmony);
             ForestGiantRegistry.Install(harmony);
 
-            var host = new GameObject("SavingGraceController");
+            var controllerObject = new GameObject("SavingGraceController");
             // HideAndDontSave keeps the controller object out of the hierarchy and alive across
             // scene loads, so its Update keeps running between rounds.
-            host.hideFlags = HideFlags.HideAndDontSave;
-            host.AddComponent<SavingGraceController>();
+            controllerObject.hideFlags = HideFlags.HideAndDontSave;
+            controllerObject.AddComponent<SavingGraceController>();
             // The audio source is attached to the same hidden object, so it shares that object's
             // lifetime.
-            SavingGraceAudio.Initialize(host);
+            SavingGraceAudio.Initialize(controllerObject);
 
             Log.LogInfo(Name + " " + Version + " loaded.");
         }

@@ -16,9 +16,9 @@ namespace SavingGrace
         private static AudioClip clip;
         private static AudioSource source;
 
-        public static void Initialize(GameObject host)
+        public static void Initialize(GameObject controllerObject)
         {
-            source = host.AddComponent<AudioSource>();
+            source = controllerObject.AddComponent<AudioSource>();
             source.playOnAwake = false;
             // A spatial blend of 0 makes the sound fully 2D.
             source.spatialBlend = 0f; // 2D: the same level regardless of player position

@@ -114,10 +114,10 @@ namespace SavingGrace
 
             if (grabber == null && round.shipHasLanded)
             {
-                bool firstHold = InSpecialAnimation != null && InSpecialAnimation(local);
+                bool inAnimation = InSpecialAnimation != null && InSpecialAnimation(local);
                 // With the keeper list installed the interval is zero and the search runs every
                 // frame, because it only walks that list.
-                float interval = ForestGiantRegistry.Active ? 0f : (firstHold ? ScanInterval : IdleScanInterval);
+                float interval = ForestGiantRegistry.Active ? 0f : (inAnimation ? ScanInterval : IdleScanInterval);
                 if (Time.unscaledTime - lastScanTime >= interval)
                 {
                     lastScanTime = Time.unscaledTime;

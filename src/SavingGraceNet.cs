@@ -9,7 +9,7 @@ using UnityEngine;
 namespace SavingGrace
 {
     // Lets one player be released from the Forest Keeper's eat animation. Host decides,
-    // clients are shown: a pet request goes to the host, who checks the grab and the
+    // clients are shown: an escape request goes to the host, who checks the grab and the
     // number of uses, keeps the use count, and tells every machine to release.
     internal static class SavingGraceNet
     {
@@ -22,7 +22,7 @@ namespace SavingGrace
         private static readonly Dictionary<int, int> Uses = new Dictionary<int, int>();
         private static bool loggedAnimatorInfo;
 
-        // A fresh round restores everyone's pets.
+        // A fresh round restores everyone's escapes.
         public static void ResetRound() => Uses.Clear();
 
         public static bool HasUseLeft(int playerId)
@@ -139,7 +139,7 @@ namespace SavingGrace
             // The count goes up before the giant lookup, so a client that can't find the giant
             // still stays in step with the host's count.
             Uses.TryGetValue(playerId, out int used);
-            Uses[playerId] = used + 1; // Everyone agrees on when a pet is used up.
+            Uses[playerId] = used + 1; // Everyone agrees on when an escape is used up.
 
             if (!manager.SpawnManager.SpawnedObjects.TryGetValue(giantId, out NetworkObject obj))
                 return;

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace SavingGrace
 {
     // Keeps modded machines in one lobby agreeing on the numbers that need it (how many
-    // button presses a pet needs, how many uses a round allows, how fast the bar empties),
+    // button presses an escape needs, how many uses a round allows, how fast the bar empties),
     // and handles lobbies where only some players have the mod:
     //   - require on: players without the mod can't join (SavingGraceJoinGate refuses the
     //     connection at the game's join screen) nor stay (fallback timer below).
@@ -37,7 +37,7 @@ namespace SavingGrace
         /// session.
         /// </summary>
         private static bool welcomed;
-        private static float helloDeadline;
+        private static float welcomeDeadline;
         private static int syncedPresses;
         private static int syncedUses;
         private static float syncedDecay;
@@ -104,7 +104,7 @@ namespace SavingGrace
 
             messages.RegisterNamedMessageHandler(WelcomeMsg, OnWelcome);
             // Deadline set before sending, so an unanswered Hello times out.
-            helloDeadline = Time.time + ClientWaitsForWelcome;
+            welcomeDeadline = Time.time + ClientWaitsForWelcome;
             using (var writer = new FastBufferWriter(4, Allocator.Temp))
             {
                 writer.WriteValueSafe(ProtocolVersion);
@@ -173,7 +173,7 @@ namespace SavingGrace
             if (manager == null || manager.IsServer)
                 return;
             // Any Welcome stops the timeout, even one that is then rejected.
-            helloDeadline = 0f;
+            welcomeDeadline = 0f;
 
             if (revision != ProtocolVersion)
             {
@@ -270,10 +270,10 @@ namespace SavingGrace
                 return;
             }
 
-            // helloDeadline 0 means no pending wait: already answered or timed out.
-            if (!welcomed && helloDeadline > 0f && Time.time > helloDeadline)
+            // welcomeDeadline 0 means no pending wait: already answered or timed out.
+            if (!welcomed && welcomeDeadline > 0f && Time.time > welcomeDeadline)
             {
-                helloDeadline = 0f;
+                welcomeDeadline = 0f;
                 if (Plugin.RequireModForAllPlayers.Value)
                     LeaveWithError(
                         "This lobby's host doesn't have the Saving Grace mod. " +
