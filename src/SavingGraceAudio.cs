@@ -20,7 +20,6 @@ namespace SavingGrace
         {
             source = controllerObject.AddComponent<AudioSource>();
             source.playOnAwake = false;
-            // A spatial blend of 0 makes the sound fully 2D.
             source.spatialBlend = 0f; // 2D: the same level regardless of player position
 
             clip = LoadEmbeddedWav(ResourceName);

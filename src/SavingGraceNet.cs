@@ -27,7 +27,6 @@ namespace SavingGrace
 
         public static bool HasUseLeft(int playerId)
         {
-            // No limit means always usable.
             int limit = SavingGraceSync.UsesPerRound;
             // Zero or negative means unlimited.
             if (limit <= 0)
@@ -245,7 +244,6 @@ namespace SavingGrace
             // Logs once per session, to help match parameter names after a game update.
             if (!loggedAnimatorInfo)
             {
-                // One-time log of the animator's parameters and clips.
                 loggedAnimatorInfo = true;
                 var parameters = new List<string>();
                 foreach (AnimatorControllerParameter p in animator.parameters)
